@@ -16,12 +16,10 @@ internal static class Program
     [STAThread]
     public static void Main(string[] args)
     {
-        // Width and height are taken only when both are given; with a single number the defaults
-        // stand and that number is ignored.
         if (args.Length >= 3 && args[0] == "--shot")
         {
             Shot.Render(args[1], args[2],
-                args.Length >= 5 ? int.Parse(args[3]) : 1120,
+                args.Length >= 4 ? int.Parse(args[3]) : 1120,
                 args.Length >= 5 ? int.Parse(args[4]) : 700);
             return;
         }
@@ -97,9 +95,8 @@ internal static class Shot
             window.CaptureRenderedFrame();
         }
         var frame = window.CaptureRenderedFrame();
-        // A null frame saves nothing, yet the line below still reports the shot.
         frame?.Save(path);
-        Console.WriteLine($"shot {page} -> {path}");
+        Console.WriteLine(frame is null ? $"shot {page}: nothing saved" : $"shot {page} -> {path}");
     }
 
     /// <summary>
