@@ -10,22 +10,19 @@ public class GameFolder(string root)
     public static GameFolder Find() => new(GetEnvironmentVariable("VENDETTA_ROOT") is { Length: > 0 } root ? root : AppContext.BaseDirectory);
 
     public string Root { get; } = Path.GetFullPath(root);
-    public string SettingsPath => Path.Combine(Root, "settings.toml");
-    public string SetupPath => Path.Combine(Root, "setup");
-    public string? GameExe => Path.Combine(Root, "vendetta") is var exe && File.Exists(exe) ? exe : null;
+    public string PathOf(string name) => Path.Combine(Root, name);
+    public string SettingsPath => PathOf("settings.toml");
+    public string SetupPath => PathOf("setup");
+    public string? GameExe => PathOf("vendetta") is var exe && File.Exists(exe) ? exe : null;
     public bool HasGame => GameExe != null;
 
-    public string? Play(out Process? process)
-    {
-        process = HasGame ? Process.Start(new ProcessStartInfo(GameExe!) { WorkingDirectory = Root }) : null;
-        return HasGame ? null : NotBuilt;
-    }
+    public string? Play(out Process? process) =>
+        (process = HasGame ? Process.Start(new ProcessStartInfo(GameExe!) { WorkingDirectory = Root }) : null) is null ? NotBuilt : null;
 
     public string? CreateShortcuts(bool desktop, string menuFolder)
     {
         if (!HasGame)
             return NotBuilt;
-        // Without DoNotVerify a missing folder comes back empty.
         string[] folders = desktop ? [menuFolder, GetFolderPath(SpecialFolder.DesktopDirectory, SpecialFolderOption.DoNotVerify)] : [menuFolder];
         foreach (string folder in folders)
         {

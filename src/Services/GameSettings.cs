@@ -9,7 +9,7 @@ public class GameSettings(TomlTable table)
 
     public bool WasFullscreen => Get("mode", "") == "fullscreen";
 
-    // TOML integers come as long and decimals as double; another type gives the fallback.
+    // TOML integers are long, decimals double.
     public T Get<T>(string key, T fallback) => table.TryGetValue(key, out var value) && value is T typed ? typed : fallback;
 
     public void Set(string key, object value) => table[key] = value;

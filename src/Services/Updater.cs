@@ -21,10 +21,10 @@ public static class Updater
     public static Version Current => typeof(Updater).Assembly.GetName().Version!;
     public static string CurrentText => Current.ToString(3);
     public static bool CanUpdate(GameFolder folder) => File.Exists(folder.SetupPath);
-    public static string ZipPath(GameFolder folder) => Path.Combine(folder.Root, "update.zip");
-    static string JournalPath(GameFolder folder) => Path.Combine(folder.Root, "update-journal.json");
+    public static string ZipPath(GameFolder folder) => folder.PathOf("update.zip");
+    static string JournalPath(GameFolder folder) => folder.PathOf("update-journal.json");
     static bool HasThisProgram(GameFolder folder, Journal journal) =>
-        journal.Entries.Any(e => Path.Combine(folder.Root, e.Path) == Environment.ProcessPath);
+        journal.Entries.Any(e => folder.PathOf(e.Path) == Environment.ProcessPath);
 
     public static Task<Release?> CheckAsync() => Http.GetFromJsonAsync<Release>(
         Environment.GetEnvironmentVariable("VENDETTA_UPDATE_URL") is { Length: > 0 } url ? url
@@ -39,14 +39,14 @@ public static class Updater
         await File.WriteAllBytesAsync(zip, data);
     }
 
-    // Each file is journaled before it is put in place, so that a failed rebuild can be rolled back.
+    // Each file is journaled before it is touched, so a failed rebuild can be undone.
     public static bool Apply(GameFolder folder, string zip, Release release, Action<string> log)
     {
         var journal = new Journal($"applying {release.Version}", []);
         using var archive = ZipFile.OpenRead(zip);
         foreach (var entry in archive.Entries)
         {
-            string path = Path.Combine(folder.Root, entry.FullName);
+            string path = folder.PathOf(entry.FullName);
             journal.Entries.Add(new(File.Exists(path) ? "replaced" : "added", entry.FullName));
             SaveJournal(folder, journal);
             if (File.Exists(path))
@@ -68,7 +68,7 @@ public static class Updater
     public static void Finish(GameFolder folder)
     {
         foreach (var entry in LoadJournal(folder).Entries)
-            File.Delete(Path.Combine(folder.Root, entry.Path + ".old"));
+            File.Delete(folder.PathOf(entry.Path + ".old"));
         DeleteJournal(folder);
         File.Delete(ZipPath(folder));
     }
@@ -77,7 +77,7 @@ public static class Updater
     {
         foreach (var entry in Enumerable.Reverse(journal.Entries))
         {
-            string path = Path.Combine(folder.Root, entry.Path);
+            string path = folder.PathOf(entry.Path);
             if (entry.Kind == "replaced")
                 File.Move(path + ".old", path, true);
             else

@@ -1,4 +1,3 @@
-using System.Globalization;
 using CommunityToolkit.Mvvm.ComponentModel;
 using VendettaSettings.Services;
 
@@ -12,7 +11,7 @@ public record Choice(string Label, long Value)
 public class SettingsViewModel : ObservableObject
 {
     static readonly double[] Presets = [1.0, 0.9];
-    readonly string? path;  // null when headless: nothing is saved
+    readonly string? path;
     readonly GameSettings file;
     int speedIndex;
     double? custom;
@@ -24,7 +23,7 @@ public class SettingsViewModel : ObservableObject
         if ((speedIndex = Array.IndexOf(Presets, Speed)) < 0)
             (speedIndex, custom) = (2, Speed);
         if (file.WasFullscreen)
-            ModeIndex = 1;  // exclusive fullscreen is not offered
+            ModeIndex = 1;  // no exclusive fullscreen
     }
 
     public string[] Modes { get; } = ["windowed", "borderless"];
@@ -37,8 +36,8 @@ public class SettingsViewModel : ObservableObject
     public string Status { get; private set; } = "";
 
     public int ModeIndex { get => Index(Modes, "mode", "windowed"); set => Write("mode", Modes[value]); }
-    public Choice? Screen { get => Pick(Screens, "screen", 0); set => Write("screen", value!.Value); }
-    public Choice? Refresh { get => Pick(Refreshes, "refresh", 60); set => Write("refresh", value!.Value); }
+    public Choice? Screen { get => Pick(Screens, "screen"); set => Write("screen", value!.Value); }
+    public Choice? Refresh { get => Pick(Refreshes, "refresh"); set => Write("refresh", value!.Value); }
     public int ScaleIndex { get => (int)file.Get("scale", 3L) - 1; set => Write("scale", value + 1L); }
     public int FilterIndex { get => Index(Filters, "filter", "smooth"); set => Write("filter", Filters[value]); }
     public int ShapeIndex { get => Index(Shapes, "shape", "4:3"); set => Write("shape", Shapes[value]); }
@@ -48,7 +47,6 @@ public class SettingsViewModel : ObservableObject
     public bool Vibration3 { get => file.Get("vibration3", true); set => Write("vibration3", value); }
     public bool UnlockAll { get => file.Get("unlock_all", false); set => Write("unlock_all", value); }
 
-    // Custom gets back the speed it had, or the preset's when it had none.
     public int MatchSpeedIndex
     {
         get => speedIndex;
@@ -58,18 +56,14 @@ public class SettingsViewModel : ObservableObject
     public bool CustomSpeed { get => speedIndex == 2; set => MatchSpeedIndex = value ? 2 : 0; }
     public double CustomMatchSpeed { get => Speed; set => SetCustom(value, null); }
 
-    // What is typed stays in the box until it is left; a number in it moves the speed.
+    // Typed text stays until the box is left.
     public string CustomSpeedText
     {
-        get => typed ?? Speed.ToString("0.00", CultureInfo.InvariantCulture);
-        set => SetCustom(double.TryParse(value, CultureInfo.InvariantCulture, out double speed) ? speed : Speed, value);
+        get => typed ?? Speed.ToString("0.00");
+        set => SetCustom(double.TryParse(value, out double speed) ? speed : Speed, value);
     }
 
-    public void TidySpeedText()
-    {
-        typed = null;
-        OnPropertyChanged(string.Empty);
-    }
+    public void TidySpeedText() => SetCustom(Speed, null);
 
     public string SummaryWindow => $"{Modes[ModeIndex]} on {Screen} at {Refresh}";
     public string SummaryPicture => $"{Scales[ScaleIndex]}, {Filters[FilterIndex]}, {Shapes[ShapeIndex]}";
@@ -77,7 +71,7 @@ public class SettingsViewModel : ObservableObject
 
     double Speed => file.Get("match_speed", 1.0);
     int Index(string[] values, string key, string fallback) => Array.IndexOf(values, file.Get(key, fallback));
-    Choice? Pick(Choice[] choices, string key, long fallback) => choices.FirstOrDefault(c => c.Value == file.Get(key, fallback));
+    Choice? Pick(Choice[] choices, string key) => choices.FirstOrDefault(c => c.Value == file.Get(key, choices[0].Value));
 
     void SetCustom(double speed, string? text)
     {
