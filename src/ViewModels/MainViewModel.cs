@@ -3,13 +3,22 @@ using VendettaSettings.Services;
 
 namespace VendettaSettings.ViewModels;
 
-public partial class MainViewModel(GameFolder folder, bool headless) : ObservableObject
+public partial class MainViewModel : ObservableObject
 {
-    static readonly string[] Pages = ["settings"];
+    public MainViewModel(GameFolder folder, bool headless)
+    {
+        Settings = new(folder, headless);
+        Update = new(folder, () => System.Diagnostics.Process.GetProcessesByName("vendetta").Length > 0, () => Environment.Exit(0));
+        if (headless || !(UpdateViewModel.OpenOnUpdate || UpdateViewModel.OpenOnRebuild))
+            return;
+        ShowPage("update");
+        _ = UpdateViewModel.OpenOnUpdate ? Update.Update() : Update.Rebuild();
+    }
 
-    public SettingsViewModel Settings { get; } = new(folder, headless);
+    public SettingsViewModel Settings { get; }
+    public UpdateViewModel Update { get; }
 
     [ObservableProperty] int pageIndex;
 
-    public void ShowPage(string name) => PageIndex = Math.Max(0, Array.IndexOf(Pages, name));
+    public void ShowPage(string name) => PageIndex = name == "update" ? 1 : 0;
 }
