@@ -16,8 +16,11 @@ public class GameFolder(string root)
     public string? GameExe => PathOf("vendetta") is var exe && File.Exists(exe) ? exe : null;
     public bool HasGame => GameExe != null;
 
-    public string? Play(out Process? process) =>
-        (process = HasGame ? Process.Start(new ProcessStartInfo(GameExe!) { WorkingDirectory = Root }) : null) is null ? NotBuilt : null;
+    public string? Play(out Process? process)
+    {
+        process = HasGame ? Process.Start(new ProcessStartInfo(GameExe!) { WorkingDirectory = Root }) : null;
+        return HasGame ? null : NotBuilt;
+    }
 
     public string? CreateShortcuts(bool desktop, string menuFolder)
     {
