@@ -46,7 +46,7 @@ internal static class Program
             // sends it, so the wording can be accepted as true without a live rebuild.
             var view = new ViewModels.UpdateViewModel(Services.GameFolder.Find(),
                 () => false, () => { });
-            foreach (string frame in view.ReplayRebuild(System.IO.File.ReadLines(args[1])))
+            foreach (string frame in view.ReplayRebuild(File.ReadLines(args[1])))
                 Console.WriteLine(frame);
             return;
         }
