@@ -121,8 +121,7 @@ internal static class Shot
         // Read before the model is built, so what the file said can be set against what it says
         // once opened; null when there is no file yet.
         var before = File.Exists(folder.SettingsPath) ? Services.GameSettings.Load(folder.SettingsPath) : null;
-        var model = new ViewModels.MainViewModel(folder, headless: false);
-        var vm = model.Settings;
+        var vm = new ViewModels.MainViewModel(folder, headless: false).Settings;
         Console.WriteLine($"loaded: mode {vm.ModeIndex}, screen {vm.Screen?.Label}, refresh {vm.Refresh?.Label}, scale {vm.ScaleIndex}");
         if (before?.WasFullscreen == true)
             Console.WriteLine("the file said fullscreen; on opening it now says: " +
