@@ -171,11 +171,11 @@ internal static class Shot
             await Services.Updater.DownloadAsync(release, zip, (_, _) => { });
             Console.WriteLine("downloaded and checked");
             // The returned flag says whether this program itself was among the files replaced.
-            bool selfRebuild = Services.Updater.Apply(folder, zip, release, _ => { });
+            bool replacedThisProgram = Services.Updater.Apply(folder, zip, release, _ => { });
             var journal = Services.Updater.LoadJournal(folder);
             foreach (var e in journal.Entries)
                 Console.WriteLine($"  {e.Kind} {e.Path}");
-            Console.WriteLine($"in place (journal: {journal.State}); this program replaced: {selfRebuild}");
+            Console.WriteLine($"in place (journal: {journal.State}); this program replaced: {replacedThisProgram}");
 
             // The rebuild really has to run: this is the proof that a checked update builds
             // and starts rather than only that its files are in the right places.
